@@ -260,7 +260,7 @@ namespace LNBAntennaUpdater
 						throw new Exception("Invalid BL Version " + version + " should minimun: V" + fwUpdatePkg.FWUpdaterVersion.ToString(3) + " )");
 					}
 				}
-				catch (TimeoutException)						// dann ist bestimmt gerade die App gestartet! -->
+				catch (Jalvanor.UpdateTools.FwUpdaterError)						// dann ist bestimmt gerade die App gestartet! -->
 				{
 					// keine Aktion
 				}
@@ -270,7 +270,7 @@ namespace LNBAntennaUpdater
 				{
 					fwInfo = fwUpdater.Read_V();
 				}
-				catch (TimeoutException)						// dann ist das Gerät im BL Mode!
+				catch (Jalvanor.UpdateTools.FwUpdaterError)						// dann ist das Gerät im BL Mode!
 				{
 				}
 

@@ -411,7 +411,7 @@ namespace Jalvanor.BinaryTool
                 byte[]  sav = lSegments[extendSegmentBack].data;
                 Array.Resize<byte>(ref lSegments[extendSegmentBack].data, lSegments[extendSegmentBack].data.Length + data.Length);
                 System.Array.Copy(data, 0, lSegments[extendSegmentBack].data, 0, data.Length);
-                System.Array.Copy(sav, 0, lSegments[extendSegmentBack].data, oldLength, sav.Length);
+                System.Array.Copy(sav, 0, lSegments[extendSegmentBack].data, data.Length, sav.Length);
                 lSegments[extendSegmentBack].address = addr;
             }
             else if ((extendSegmentFront >= 0) && (extendSegmentFront >=0))
