@@ -182,11 +182,10 @@ namespace NBHFControl
 
 
         /// <summary>
-        /// Parses a frame whose CRC has already been removed. Parsing starts at index 1 to skip the
-        /// start marker and stops before the final stop byte. A '|' escape is undone by taking the
-        /// next byte XOR 0x20, and j counts the escape bytes skipped so that i moves past them. A
-        /// payload shorter than its declared length is only logged, so a short frame fails with an
-        /// index exception.
+        /// Parses a frame whose CRC has already been removed and whose stuffing is already undone
+        /// (RemoveCrcFromDatagram). Parsing starts at index 1 to skip the start marker and stops
+        /// before the final stop byte. A payload shorter than its declared length is only logged, so
+        /// a short frame fails with an index exception.
         /// </summary>
         public tlv_datagram(byte[] frame)
         {
@@ -212,12 +211,6 @@ namespace NBHFControl
                 for (int m = 0; m != Len; m++)
                 {
                     data[m] = frame[i  + j+ m];
-                    if (data[m] == '|')
-                    {
-                        data[m] = frame[i  + m+ j + 1];
-                        data[m] = (byte)(data[m] ^ (Byte)0x20);
-                        j++;
-                    }
                 }
 
 
@@ -605,7 +598,7 @@ namespace NBHFControl
 
     public void flush()
         {
-            ComPort.ReadExisting();
+            ComPort.DiscardInBuffer();
             Array.Clear(receiveBuffer, 0, receiveBuffer.Length);
             receiveBufferCount = 0;
         }
