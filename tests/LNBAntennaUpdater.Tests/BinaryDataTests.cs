@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Linq;
+using Jalvanor.BinaryTool;
+using Xunit;
+
+namespace LNBAntennaUpdater.Tests
+{
+	public class BinaryDataTests
+	{
+		[Fact]
+		public void SRecordsAreReadAndBadOnesRefused()
+		{
+			byte[] image = SRecords.Image(100);
+			string text = SRecords.Text(0x4000, image);
+			BinaryData data = new BinaryData(SRecords.Stream(text));
+			Assert.Equal("HDR", data.header);
+			Assert.Equal(1, data.numberOfSegments);
+			Assert.Equal(0x4000u, data.minimumAddress);
+			Assert.Equal(image, data.lSegments[0].data);
+			Assert.Equal(0x4000u, data.executionStartAddress);
+
+			string[] lines = text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+			string badChecksum = lines[1].Substring(0, lines[1].Length - 2) + (lines[1].EndsWith("00") ? "01" : "00");
+			Exception error = Assert.Throws<Exception>(() => new BinaryData(SRecords.Stream(lines[0] + "\n" + badChecksum + "\n")));
+			Assert.StartsWith("Expected crc", error.Message);
+
+			string wrongCount = lines[0] + "\n" + lines[1] + "\n" + SRecords.Record(5, 2, 2, new byte[0]);
+			error = Assert.Throws<Exception>(() => new BinaryData(SRecords.Stream(wrongCount)));
+			Assert.Equal("Invalid count of data lines detected", error.Message);
+		}
+
+		[Fact]
+		public void AdjacentDataMergesOnBothSidesAndOverlapIsRefused()
+		{
+			BinaryData data = new BinaryData();
+			data.AddSegment(0x100, new byte[] { 1, 2, 3, 4 });
+			data.AddSegment(0x104, new byte[] { 5, 6 });
+			data.AddSegment(0xFD, new byte[] { 7, 8, 9 });
+			Assert.Equal(1, data.numberOfSegments);
+			Assert.Equal(0xFDu, data.lSegments[0].address);
+			Assert.Equal(new byte[] { 7, 8, 9, 1, 2, 3, 4, 5, 6 }, data.lSegments[0].data);
+
+			Exception error = Assert.Throws<Exception>(() => data.AddSegment(0x105, new byte[] { 0 }));
+			Assert.Equal("Overlapping memory areas", error.Message);
+		}
+
+		[Fact]
+		public void RawBinaryIsOneSegmentAtZero()
+		{
+			byte[] raw = { 0x00, 0x53, 0x0A, 0xFF, 0x31 };
+			BinaryData data = new BinaryData(new MemoryStream(raw, 0, raw.Length, false, true));
+			Assert.Equal(1, data.numberOfSegments);
+			Assert.Equal(0u, data.lSegments[0].address);
+			Assert.Equal(raw, data.lSegments[0].data);
+		}
+	}
+}
