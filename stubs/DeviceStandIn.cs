@@ -44,7 +44,14 @@ namespace Stubs
 			Directory.CreateDirectory(directory);
 			string deviceEnd = Path.Combine(directory, "device");
 			PortName = Path.Combine(directory, "host");
-			socat = Process.Start("socat", "pty,raw,echo=0,link=" + deviceEnd + " pty,raw,echo=0,link=" + PortName);
+			// its own standard streams, so that it never holds the test run's output open
+			socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + deviceEnd + " pty,raw,echo=0,link=" + PortName)
+			{
+				UseShellExecute = false,
+				RedirectStandardInput = true,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true
+			});
 			for (int i = 0; i < 500 && !(File.Exists(deviceEnd) && File.Exists(PortName)); i++)
 			{
 				Thread.Sleep(10);

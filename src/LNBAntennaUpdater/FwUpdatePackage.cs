@@ -11,7 +11,6 @@ namespace LNBAntennaUpdater
 	/// </summary>
 	public class FwUpdatePackage
 	{
-		public string PackageName;
 		public string DeviceType;
 		public Version FWUpdaterVersion;
 		public string FWUpdaterFilename1;
@@ -31,7 +30,6 @@ namespace LNBAntennaUpdater
 			doc.Load(fileName);
 			XmlElement root = doc.DocumentElement;
 
-			PackageName = root["PackageName"].InnerText;
 			DeviceType = root["DeviceType"].InnerText;
 			FWUpdaterVersion = new Version(root["FWUpdaterVersion"].InnerText);
 			FWUpdaterFilename1 = root["FWUpdater1"].GetAttribute("FileName");
@@ -42,7 +40,7 @@ namespace LNBAntennaUpdater
 
 			try
 			{
-				Valid = CUpdatePacketChecksum.VerifySignedChecksum(PackageName, msFWUpdater1, null, msFirmware, msReadme, root["SignedChecksum"].InnerText);
+				Valid = CUpdatePacketChecksum.VerifySignedChecksum(root["PackageName"].InnerText, msFWUpdater1, null, msFirmware, msReadme, root["SignedChecksum"].InnerText);
 			}
 			catch (Exception)		// a key or signature the crypto provider refuses
 			{

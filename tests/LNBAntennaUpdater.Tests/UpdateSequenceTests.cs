@@ -18,7 +18,15 @@ namespace LNBAntennaUpdater.Tests
 
 		public UpdateSequenceTests()
 		{
-			updater = new FWupdater(device.PortName);
+			try
+			{
+				updater = new FWupdater(device.PortName);
+			}
+			catch
+			{
+				device.Dispose();
+				throw;
+			}
 		}
 
 		public void Dispose()
