@@ -207,16 +207,15 @@ namespace NBHFControl
                     System.Console.WriteLine("frame to short: " + frame.Length.ToString()  + " < " + Len.ToString());
                 }
                 Byte[] data = new byte[Len];
-                int j = 0;
                 for (int m = 0; m != Len; m++)
                 {
-                    data[m] = frame[i  + j+ m];
+                    data[m] = frame[i + m];
                 }
 
 
                 tlv_element e = new tlv_element(Type, data);
                 add_element(e);
-                i += (Len + j);
+                i += Len;
             } while (i < (frame.Length-1));
 
             this.valid = true;

@@ -44,6 +44,17 @@ namespace LNBAntennaUpdater.Tests
 			return (T)form.Controls.Find(name, true)[0];
 		}
 
+		/// <summary>
+		/// Opens the wizard with one package in the working directory and moves past file selection.
+		/// </summary>
+		private void OpenPastFileSelection(string readme)
+		{
+			PackageFile.Write(Path.Combine(directory, "LNBAntenna.nfw"), readme);
+			Open();
+			Next();
+			Next();
+		}
+
 		private string Headline { get { return Get<Label>("labelHeadline").Text; } }
 
 		private void Next()
@@ -87,10 +98,7 @@ namespace LNBAntennaUpdater.Tests
 		[Fact]
 		public void ReadmeMustBeConfirmedAndIsSkippedWithoutOne()
 		{
-			PackageFile.Write(Path.Combine(directory, "LNBAntenna.nfw"), @"{\rtf1\ansi Back up your settings first.\par}");
-			Open();
-			Next();
-			Next();
+			OpenPastFileSelection(@"{\rtf1\ansi Back up your settings first.\par}");
 			Assert.Equal("Readme", Headline);
 			Assert.Contains("Back up your settings first.", Get<RichTextBox>("textBox2").Text);
 			Assert.False(Get<Button>("buttonNext").Enabled);
@@ -98,10 +106,7 @@ namespace LNBAntennaUpdater.Tests
 			Assert.True(Get<Button>("buttonNext").Enabled);
 			form.Dispose();
 
-			PackageFile.Write(Path.Combine(directory, "LNBAntenna.nfw"));
-			Open();
-			Next();
-			Next();
+			OpenPastFileSelection(null);
 			Assert.Equal((int)Form1.UpdateStates.Update, form.labelIdx);
 			Assert.True(Get<ProgressBar>("progressBarUpdate").Visible);
 		}
@@ -109,10 +114,7 @@ namespace LNBAntennaUpdater.Tests
 		[Fact]
 		public void UpdateRefusesAPackageWhoseSignatureFails()
 		{
-			PackageFile.Write(Path.Combine(directory, "LNBAntenna.nfw"), @"{\rtf1\ansi Read me.\par}");
-			Open();
-			Next();
-			Next();
+			OpenPastFileSelection(@"{\rtf1\ansi Read me.\par}");
 			Get<CheckBox>("checkBoxReadInfo").Checked = true;
 			Next();
 			Label result = Get<Label>("labelUpdateResult");

@@ -407,7 +407,6 @@ namespace Jalvanor.BinaryTool
             {
                 // Prepends: the new data goes first, then the old bytes, and the segment start
                 // moves to addr.
-                int oldLength = lSegments[extendSegmentBack].data.Length;
                 byte[]  sav = lSegments[extendSegmentBack].data;
                 Array.Resize<byte>(ref lSegments[extendSegmentBack].data, lSegments[extendSegmentBack].data.Length + data.Length);
                 System.Array.Copy(data, 0, lSegments[extendSegmentBack].data, 0, data.Length);
