@@ -148,6 +148,9 @@ namespace Stubs
 			{
 				case 'N':
 					break;
+				case 'V':
+					SendLine("Boot monitor " + BootLoaderVersion);
+					break;
 				case 'v':
 					SendLine("Jalvanor " + BootLoaderVersion + " " + DeviceName);
 					break;
@@ -156,6 +159,18 @@ namespace Stubs
 					break;
 				case 'w':
 					Send(Read(args[0], 4));
+					break;
+				case 'H':
+					Write(args[0], BitConverter.GetBytes((UInt16)args[1]));
+					break;
+				case 'h':
+					Send(Read(args[0], 2));
+					break;
+				case 'O':
+					Write(args[0], new[] { (byte)args[1] });
+					break;
+				case 'o':
+					Send(Read(args[0], 1));
 					break;
 				case 'S':
 					byte[] data = new byte[args[1]];
