@@ -19,6 +19,10 @@ namespace LNBAntennaUpdater.Tests
 			Assert.Equal(image, data.lSegments[0].data);
 			Assert.Equal(0x4000u, data.executionStartAddress);
 
+			MemoryStream written = new MemoryStream(2 * text.Length);
+			written.Write(System.Text.Encoding.ASCII.GetBytes(text), 0, text.Length);
+			Assert.Equal(image, new BinaryData(written).lSegments[0].data);
+
 			string[] lines = text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 			string badChecksum = lines[1].Substring(0, lines[1].Length - 2) + (lines[1].EndsWith("00") ? "01" : "00");
 			Exception error = Assert.Throws<Exception>(() => new BinaryData(SRecords.Stream(lines[0] + "\n" + badChecksum + "\n")));
@@ -39,8 +43,11 @@ namespace LNBAntennaUpdater.Tests
 			Assert.Equal(1, data.numberOfSegments);
 			Assert.Equal(0xFDu, data.lSegments[0].address);
 			Assert.Equal(new byte[] { 7, 8, 9, 1, 2, 3, 4, 5, 6 }, data.lSegments[0].data);
+			Assert.Equal("@00FD\n07 08 09 01 02 03 04 05 06 \n", data.as_ti_txt());
 
 			Exception error = Assert.Throws<Exception>(() => data.AddSegment(0x105, new byte[] { 0 }));
+			Assert.Equal("Overlapping memory areas", error.Message);
+			error = Assert.Throws<Exception>(() => data.AddSegment(0xF0, new byte[0x20]));
 			Assert.Equal("Overlapping memory areas", error.Message);
 		}
 
@@ -52,6 +59,10 @@ namespace LNBAntennaUpdater.Tests
 			Assert.Equal(1, data.numberOfSegments);
 			Assert.Equal(0u, data.lSegments[0].address);
 			Assert.Equal(raw, data.lSegments[0].data);
+
+			MemoryStream written = new MemoryStream();
+			written.Write(raw, 0, raw.Length);
+			Assert.Equal(raw, new BinaryData(written).lSegments[0].data);
 		}
 	}
 }

@@ -295,9 +295,7 @@ namespace Jalvanor.BinaryTool
         private string[] ReadAllLines(MemoryStream filestream)
         {
             char[] splitter = { '\n' };
-            // GetBuffer can return more than the stream length, so trailing zero capacity can
-            // reach the parsed text.
-            return Encoding.Default.GetString(filestream.GetBuffer()).Split(splitter, System.StringSplitOptions.RemoveEmptyEntries);
+            return Encoding.Default.GetString(filestream.ToArray()).Split(splitter, System.StringSplitOptions.RemoveEmptyEntries);
         }
 
         public void Add(MemoryStream filestream)
@@ -431,12 +429,11 @@ namespace Jalvanor.BinaryTool
         }
 
         /// <summary>
-        /// Uses the stream's whole internal buffer, which may include unused capacity beyond the
-        /// written length.
+        /// Uses the bytes written to the stream, not its unused capacity.
         /// </summary>
         public void AddBinary(MemoryStream filestream, UInt32 offset = 0)
         {
-            AddSegment(offset, filestream.GetBuffer());
+            AddSegment(offset, filestream.ToArray());
         }
 
         public void AddBinary(string filename, UInt32 offset = 0)
@@ -505,8 +502,7 @@ namespace Jalvanor.BinaryTool
 
 
         /// <summary>
-        /// Reports true if the start falls inside a segment or the end falls strictly within one. A
-        /// range that fully covers a segment is not caught.
+        /// Reports true if the start falls inside a segment or the range reaches into one from below.
         /// </summary>
         public bool isOverlap(UInt32 addr, UInt32 size)
         {
@@ -516,7 +512,7 @@ namespace Jalvanor.BinaryTool
                     if ((addr >= c.address) && (addr < c.address + c.data.Length))
                         return true;
 
-                    if (((addr + size) > c.address) && ((addr + size) < c.address + c.data.Length))
+                    if (((addr + size) > c.address) && (addr < c.address + c.data.Length))
                         return true;
 
                 }
@@ -549,6 +545,10 @@ namespace Jalvanor.BinaryTool
         public string getAddressAsString(UInt32 addr)
         {
             int s = indexSegment(addr, 1);
+            if (s < 0)
+            {
+                throw new System.Exception("Adress not found in binary data");
+            }
             ASCIIEncoding enc = new ASCIIEncoding();
             string ans = string.Empty;
 
@@ -603,7 +603,7 @@ namespace Jalvanor.BinaryTool
                 cSegment[] chunks = c.chunks(16, 1);
                 foreach ( cSegment cs in chunks)
                 {
-                    foreach (byte b in cs.data)
+                    foreach (byte b in cs.data.Take((int)(c.address + c.data.Length - cs.address)))
                         ret = ret + b.ToString("X2") + " ";
                     ret = ret + "\n";
                 }
