@@ -60,9 +60,14 @@ namespace LNBAntennaUpdater.Tests
 			byte[] image = SRecords.Image(0x2800);
 			Assert.True(applet.programFile(updater, SRecords.Stream(0x4000, image), 0u));
 			Assert.True(applet.verifyFile(updater, SRecords.Stream(0x4000, image), 0u));
+			AppletError error = Assert.Throws<AppletError>(() => applet.programFile(updater, SRecords.Stream(0x3F00, SRecords.Image(0x100)), 0u));
+			Assert.Equal("File is inside boot loader area", error.Message);
+			byte[] above = SRecords.Image(0x100, 2);
+			Assert.True(applet.programFile(updater, SRecords.Stream(0x7000, above), 0u));
 			updater.Reset_Device();
 
 			Assert.Equal(image, device.Flash.Skip(0x4000).Take(image.Length));
+			Assert.Equal(above, device.Flash.Skip(0x7000).Take(above.Length));
 			Assert.True(SpinWait.SpinUntil(() => !device.BootMode, 3000));
 		}
 

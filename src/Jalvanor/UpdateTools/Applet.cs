@@ -267,7 +267,7 @@ namespace Jalvanor.UpdateTools
                 throw new AppletError("Binary data not continious");
             }
             //test if file is outside boot-loader area
-            if (codeData.minimumAddress > startAddrProgramArea)
+            if (codeData.minimumAddress < startAddrProgramArea)
             {
                 throw new AppletError("File is inside boot loader area");
             }
@@ -310,7 +310,7 @@ namespace Jalvanor.UpdateTools
                 throw new AppletError("Binary data not continious");
             }
             //test if file is outside boot-loader area
-            if (codeData.minimumAddress > startAddrProgramArea)
+            if (codeData.minimumAddress < startAddrProgramArea)
             {
                 throw new AppletError("File is inside boot loader area");
             }

@@ -382,7 +382,7 @@ namespace Jalvanor.UpdateTools
         {
             try
             {
-                string commandBuffer = SerializeCommand(READ_WORD, address);
+                string commandBuffer = SerializeCommand(READ_HALF_WORD, address);
                 serPort.DiscardInBuffer();
                 serPort.DiscardOutBuffer();
                 serPort.Write(commandBuffer);
