@@ -254,7 +254,7 @@ namespace LNBAntennaUpdater
 					string[] blInfo = blVersion.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
 					string version = blInfo[2];
 
-					System.Version deviceBlVersion = new Version(version.Replace('V', ' ') + ".0");	//die device bl version hat keine dotted-revison --> deshalb + ".0"
+					System.Version deviceBlVersion = new Version(version.Split('-')[0].Replace('V', ' ') + ".0");	//Monat und Tag des Datums abschneiden; die device bl version hat keine dotted-revison --> deshalb + ".0"
 					if (deviceBlVersion.CompareTo(fwUpdatePkg.FWUpdaterVersion) < 0)
 					{
 						throw new Exception("Invalid BL Version " + version + " should minimun: V" + fwUpdatePkg.FWUpdaterVersion.ToString(3) + " )");
