@@ -52,7 +52,7 @@ namespace LNBAntennaUpdater
 		/// decodes one base64 part into a stream over exactly its bytes
 		/// </summary>
 		/// <param name="part">XML element of the part (null means the part is missing)</param>
-		/// <returns>stream with a publicly visible buffer, or null</returns>
+		/// <returns>read-only stream, or null</returns>
 		private static MemoryStream ReadPart(XmlElement part)
 		{
 			if (part == null)
@@ -60,7 +60,7 @@ namespace LNBAntennaUpdater
 				return null;
 			}
 			byte[] bytes = Convert.FromBase64String(part.InnerText);
-			return new MemoryStream(bytes, 0, bytes.Length, false, true);
+			return new MemoryStream(bytes, false);
 		}
 	}
 }

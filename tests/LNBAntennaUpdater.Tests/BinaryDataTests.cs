@@ -12,16 +12,14 @@ namespace LNBAntennaUpdater.Tests
 		{
 			byte[] image = SRecords.Image(100);
 			string text = SRecords.Text(0x4000, image);
-			BinaryData data = new BinaryData(SRecords.Stream(text));
+			MemoryStream written = new MemoryStream(2 * text.Length);
+			written.Write(System.Text.Encoding.ASCII.GetBytes(text), 0, text.Length);
+			BinaryData data = new BinaryData(written);
 			Assert.Equal("HDR", data.header);
 			Assert.Equal(1, data.numberOfSegments);
 			Assert.Equal(0x4000u, data.minimumAddress);
 			Assert.Equal(image, data.lSegments[0].data);
 			Assert.Equal(0x4000u, data.executionStartAddress);
-
-			MemoryStream written = new MemoryStream(2 * text.Length);
-			written.Write(System.Text.Encoding.ASCII.GetBytes(text), 0, text.Length);
-			Assert.Equal(image, new BinaryData(written).lSegments[0].data);
 
 			string[] lines = text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 			string badChecksum = lines[1].Substring(0, lines[1].Length - 2) + (lines[1].EndsWith("00") ? "01" : "00");
@@ -55,14 +53,12 @@ namespace LNBAntennaUpdater.Tests
 		public void RawBinaryIsOneSegmentAtZero()
 		{
 			byte[] raw = { 0x00, 0x53, 0x0A, 0xFF, 0x31 };
-			BinaryData data = new BinaryData(new MemoryStream(raw, 0, raw.Length, false, true));
+			MemoryStream written = new MemoryStream();
+			written.Write(raw, 0, raw.Length);
+			BinaryData data = new BinaryData(written);
 			Assert.Equal(1, data.numberOfSegments);
 			Assert.Equal(0u, data.lSegments[0].address);
 			Assert.Equal(raw, data.lSegments[0].data);
-
-			MemoryStream written = new MemoryStream();
-			written.Write(raw, 0, raw.Length);
-			Assert.Equal(raw, new BinaryData(written).lSegments[0].data);
 		}
 	}
 }

@@ -33,8 +33,7 @@ namespace LNBAntennaUpdater.Tests
 
 		public static MemoryStream Stream(string text)
 		{
-			byte[] bytes = Encoding.ASCII.GetBytes(text);
-			return new MemoryStream(bytes, 0, bytes.Length, false, true);
+			return new MemoryStream(Encoding.ASCII.GetBytes(text));
 		}
 
 		public static MemoryStream Stream(UInt32 address, byte[] image)

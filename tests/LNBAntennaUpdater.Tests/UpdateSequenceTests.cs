@@ -37,7 +37,7 @@ namespace LNBAntennaUpdater.Tests
 
 		private void UploadApplet()
 		{
-			applet.uploadAppletBinary(updater, new System.IO.MemoryStream(SRecords.Image(0x200, 7), 0, 0x200, false, true));
+			applet.uploadAppletBinary(updater, new System.IO.MemoryStream(SRecords.Image(0x200, 7)));
 		}
 
 		[Fact]

@@ -131,8 +131,8 @@ namespace LNBAntennaUpdater.Tests
 			Assert.Equal(new Version(1, 6, 2), package.FWUpdaterVersion);
 			Assert.Equal("applet.bin", package.FWUpdaterFilename1);
 			Assert.Equal("LNBAntenna.s19", package.FirmwareFilename);
-			Assert.Equal(PackageFile.Applet, package.msFWUpdater1.GetBuffer());
-			Assert.Equal(PackageFile.Firmware, package.msFirmware.GetBuffer());
+			Assert.Equal(PackageFile.Applet, package.msFWUpdater1.ToArray());
+			Assert.Equal(PackageFile.Firmware, package.msFirmware.ToArray());
 			Assert.Equal(@"{\rtf1 x}", System.Text.Encoding.ASCII.GetString(package.msReadme.ToArray()));
 			Assert.False(package.Valid);
 
