@@ -48,9 +48,7 @@ namespace Jalvanor.BinaryTool
 
             public string info()
             {
-                string ret = string.Empty;
-                ret += "    0x" + address.ToString("X8") + " - 0x" + (address+data.Length).ToString("X8") + "  ( " + data.Length.ToString() + " bytes )";
-                return ret;
+                return "    0x" + address.ToString("X8") + " - 0x" + (address+data.Length).ToString("X8") + "  ( " + data.Length.ToString() + " bytes )";
             }
 
             public static bool operator !=(cSegment x, cSegment y)
@@ -117,7 +115,7 @@ namespace Jalvanor.BinaryTool
                     if (data.Length - copied_bytes >= size)
                         System.Array.Copy(data, copied_bytes, all_chunks[i].data, 0, size);
                     else
-                        System.Array.Copy(data, copied_bytes, all_chunks[i].data, 0, (long)data.Length-copied_bytes);
+                        System.Array.Copy(data, copied_bytes, all_chunks[i].data, 0, data.Length-copied_bytes);
                     copied_bytes = copied_bytes + size;
                 }
 
@@ -384,7 +382,6 @@ namespace Jalvanor.BinaryTool
         /// <summary>
         /// Merges data that ends exactly where a segment starts, or starts exactly where one ends,
         /// into that segment. Otherwise it adds a new segment and keeps the list sorted by address.
-        /// Note that the variable names are swapped against the lookup methods they come from.
         /// </summary>
         public void AddSegment(UInt32 addr,byte[] data)
         {
@@ -392,26 +389,26 @@ namespace Jalvanor.BinaryTool
             if (isOverlap(addr, (UInt32)data.Length))
                 throw new System.Exception("Overlapping memory areas");
 
-            int extendSegmentBack = indexExtendSegmentFront(addr, (UInt32)data.Length);
-            int extendSegmentFront = indexExtendSegmentBack(addr, (UInt32)data.Length);
+            int extendSegmentFront = indexExtendSegmentFront(addr, (UInt32)data.Length);
+            int extendSegmentBack = indexExtendSegmentBack(addr, (UInt32)data.Length);
 
-            if ((extendSegmentBack < 0) && (extendSegmentFront >= 0 ))            {
-                int oldLength = lSegments[extendSegmentFront].data.Length;
+            if ((extendSegmentFront < 0) && (extendSegmentBack >= 0 ))            {
+                int oldLength = lSegments[extendSegmentBack].data.Length;
                 // Appends to the segment that ends at addr.
-                Array.Resize<byte>(ref lSegments[extendSegmentFront].data, lSegments[extendSegmentFront].data.Length + data.Length);
-                System.Array.Copy(data, 0, lSegments[extendSegmentFront].data, oldLength, data.Length);
+                Array.Resize<byte>(ref lSegments[extendSegmentBack].data, lSegments[extendSegmentBack].data.Length + data.Length);
+                System.Array.Copy(data, 0, lSegments[extendSegmentBack].data, oldLength, data.Length);
             }
-            else if ((extendSegmentBack >= 0 ) && ( extendSegmentFront < 0))
+            else if ((extendSegmentFront >= 0 ) && ( extendSegmentBack < 0))
             {
                 // Prepends: the new data goes first, then the old bytes, and the segment start
                 // moves to addr.
-                byte[]  sav = lSegments[extendSegmentBack].data;
-                Array.Resize<byte>(ref lSegments[extendSegmentBack].data, lSegments[extendSegmentBack].data.Length + data.Length);
-                System.Array.Copy(data, 0, lSegments[extendSegmentBack].data, 0, data.Length);
-                System.Array.Copy(sav, 0, lSegments[extendSegmentBack].data, data.Length, sav.Length);
-                lSegments[extendSegmentBack].address = addr;
+                byte[]  sav = lSegments[extendSegmentFront].data;
+                Array.Resize<byte>(ref lSegments[extendSegmentFront].data, lSegments[extendSegmentFront].data.Length + data.Length);
+                System.Array.Copy(data, 0, lSegments[extendSegmentFront].data, 0, data.Length);
+                System.Array.Copy(sav, 0, lSegments[extendSegmentFront].data, data.Length, sav.Length);
+                lSegments[extendSegmentFront].address = addr;
             }
-            else if ((extendSegmentFront >= 0) && (extendSegmentFront >=0))
+            else if ((extendSegmentFront >= 0) && (extendSegmentBack >=0))
             {
                 throw new System.Exception("Not supported yet");
             }
@@ -575,7 +572,7 @@ namespace Jalvanor.BinaryTool
                 throw new System.Exception("Adress not found in binary data");
             }
            
-            Array.Copy(lSegments[i].data, (long)(addr - lSegments[i].address), ans, 0, size);
+            Array.Copy(lSegments[i].data, addr - lSegments[i].address, ans, 0, size);
             return ans;
         }
 
