@@ -272,7 +272,7 @@ namespace NBHFControl
             for (int i = 0; i != this.elements.Count; i++)
             {
 
-                if ((TlvDef.TlvId)this.elements[i].get_frame_type() == type)
+                if (this.elements[i].get_frame_type() == type)
                 {
                     ans = this.elements[i];
                     break;
@@ -286,7 +286,7 @@ namespace NBHFControl
             bool ans = false;
             for (int i = 0; i != this.elements.Count; i++)
             {
-              if ((TlvDef.TlvId)this.elements[i].get_frame_type() == type)
+              if (this.elements[i].get_frame_type() == type)
                 {
                     ans = true;
                     break;
@@ -338,7 +338,7 @@ namespace NBHFControl
             for (int i = 1; i < (ex.Count()); i++)
             {
                 byte by;
-                by = (byte)ex.ElementAt(i);
+                by = ex.ElementAt(i);
                 UInt16 stepA;
                 UInt16 stepB;
                 stepA = FrameDef.au16CRCTable[(byte)(by ^ (byte)(crc >> 8))];
@@ -351,11 +351,8 @@ namespace NBHFControl
 
 
             // The CRC is appended low byte first, then the stop marker.
-            UInt16 crc1 = crc;
-
-            ex = ex.Concat(new byte[] { (byte)(crc1 & 0xFF) });
-            IEnumerable<byte> sec = new byte[] { (byte)(crc1 >> 8) };
-            ex = ex.Concat(sec);
+            ex = ex.Concat(new byte[] { (byte)(crc & 0xFF) });
+            ex = ex.Concat(new byte[] { (byte)(crc >> 8) });
             ex = ex.Concat(FrameDef.frame_Stop);
 
             List<byte> b = new List<byte>(ex.ToArray());
@@ -421,38 +418,38 @@ namespace NBHFControl
         /// </summary>
         public byte[] RemoveCrcFromDatagram(byte[] data)
         {
-            int crez = 0;
+            int escapeCount = 0;
 
             for (int i = 0; i < data.Count(); i++)
             {
-                if (data[i] == '|') crez = crez + 1;
+                if (data[i] == '|') escapeCount = escapeCount + 1;
             }
 
-            byte[] tmp3 = new byte[(data.Count() - crez)];
+            byte[] unstuffed = new byte[(data.Count() - escapeCount)];
             int j = 0;
             for (int i = 0; i < data.Count(); i++)
             {
                 if (data[i] == '|')
                 {
                     i = i + 1;
-                    tmp3[j] = data[i];
-                    tmp3[j] = (byte)(tmp3[j] ^ (byte)0x20);
+                    unstuffed[j] = data[i];
+                    unstuffed[j] = (byte)(unstuffed[j] ^ (byte)0x20);
                 }
                 else
                 {
-                    tmp3[j] = data[i];
+                    unstuffed[j] = data[i];
                 }
                 j = j + 1;
             }
-            byte[] tmp2 = new byte[tmp3.Count() - 2];
+            byte[] withoutCrc = new byte[unstuffed.Count() - 2];
 
             int k = 0;
-            for (; k < (tmp3.Count() - 3); k++)
+            for (; k < (unstuffed.Count() - 3); k++)
             {
-                tmp2[k] = tmp3[k];
+                withoutCrc[k] = unstuffed[k];
             }
-            tmp2[k] = (byte)0x5D;
-            return tmp2;
+            withoutCrc[k] = FrameDef.frame_Stop[0];
+            return withoutCrc;
 
         }
 
