@@ -133,12 +133,11 @@ namespace Jalvanor.UpdateTools
                 // does not match, pid stays null.
                 device.vid = queryObj.GetPropertyValue("PNPDeviceID").ToString();
                 device.description = queryObj.GetPropertyValue("Caption").ToString();
-                Match match;
-                match = Regex.Match(device.vid, vidPattern, RegexOptions.IgnoreCase);
+                Match vidMatch = Regex.Match(device.vid, vidPattern, RegexOptions.IgnoreCase);
                 Match pidMatch = Regex.Match(device.vid, pidPattern, RegexOptions.IgnoreCase);
-                if (match.Success)
+                if (vidMatch.Success)
                 {
-                    device.vid = match.Groups[1].Value;
+                    device.vid = vidMatch.Groups[1].Value;
                 }
                 if (pidMatch.Success)
                 {
@@ -168,16 +167,12 @@ namespace Jalvanor.UpdateTools
         /// </summary>
         private string SerializeCommand(Char command, UInt32 a, UInt32 b)
         {
-            String txtBuffer = String.Empty;
-            txtBuffer = (a.ToString("X8") + "," + b.ToString("X8"));
-            return (command.ToString() + txtBuffer + '#');
+            return (command.ToString() + a.ToString("X8") + "," + b.ToString("X8") + '#');
         }
 
         private string SerializeCommand(Char command, UInt32 a, UInt16 b)
         {
-            String txtBuffer = String.Empty;
-            txtBuffer = (a.ToString("X8") + "," + b.ToString("X8"));
-            return (command.ToString() + txtBuffer + '#');
+            return (command.ToString() + a.ToString("X8") + "," + b.ToString("X8") + '#');
         }
 
         /// <summary>
@@ -185,9 +180,7 @@ namespace Jalvanor.UpdateTools
         /// </summary>
         private string SerializeCommand(Char command, UInt32 a)
         {
-            String txtBuffer = String.Empty;
-            txtBuffer = (a.ToString("X8") + ",");
-            return (command.ToString() + txtBuffer + '#');
+            return (command.ToString() + a.ToString("X8") + "," + '#');
         }
 
         /// <summary>
@@ -196,9 +189,7 @@ namespace Jalvanor.UpdateTools
         /// </summary>
         private string SerializeCommand(Char command, UInt32 a, byte b)
         {
-            String txtBuffer = String.Empty;
-            txtBuffer = (a.ToString("X8") + "," + b.ToString("X8"));
-            return (command.ToString() + txtBuffer + '#');
+            return (command.ToString() + a.ToString("X8") + "," + b.ToString("X8") + '#');
         }
 
         /// <summary>
@@ -206,8 +197,7 @@ namespace Jalvanor.UpdateTools
         /// </summary>
         private string SerializeCommand(Char command)
         {
-            String txtBuffer = String.Empty;
-            return (command.ToString() + txtBuffer + '#');
+            return (command.ToString() + '#');
         }
 
         public void set_normal_mode()
@@ -478,15 +468,15 @@ namespace Jalvanor.UpdateTools
                 {
                     // this is an ancient MCU command
                     // this will empty rx buffer 
-                    String context = ";";
+                    String clearCommand = ";";
                     // Each ";" is expected to produce two reply lines. Timeouts and other errors
                     // here are ignored, because this step only resynchronises the link.
                     serPort.DiscardInBuffer();
                     serPort.DiscardOutBuffer();
-                    serPort.Write(context);
+                    serPort.Write(clearCommand);
                     serPort.ReadLine();
                     serPort.ReadLine();
-                    serPort.Write(context);
+                    serPort.Write(clearCommand);
                     serPort.ReadLine();
                     serPort.ReadLine();
                 }
@@ -502,12 +492,12 @@ namespace Jalvanor.UpdateTools
                 if (tlvCommandInterface)
                 {
                     NBHFControl.hf_probe probe = new NBHFControl.hf_probe(serPort);
-                    string hwVersion = probe.read_device_name(true);
+                    string deviceName = probe.read_device_name(true);
                     string model = probe.read_device_type(true);
                     string version = probe.read_fw_version(true);
                     // The result joins name, type and firmware version with commas and ends with
                     // ';', which resembles the line the text command returns.
-                    return hwVersion + "," + model + "," + version + ";";
+                    return deviceName + "," + model + "," + version + ";";
                 }
                 else
                 {
@@ -533,10 +523,10 @@ namespace Jalvanor.UpdateTools
                     NBHFControl.hf_probe probe = new NBHFControl.hf_probe(serPort);
                     // Passing false to the probe reads the boot-loader fields, where Read_V passes
                     // true.
-                    string hwVersion = probe.read_device_name(false);
+                    string deviceName = probe.read_device_name(false);
                     string model = probe.read_device_type(false);
                     string version = probe.read_fw_version(false);
-                    return hwVersion + "," + model + "," + version + ";";
+                    return deviceName + "," + model + "," + version + ";";
                 }
                 else
                 {
