@@ -1,5 +1,4 @@
 using Jalvanor.BinaryTool;
-using Jalvanor.UpdateTools;
 using System;
 using System.IO;
 
@@ -272,13 +271,13 @@ namespace Jalvanor.UpdateTools
                 throw new AppletError("File is inside boot loader area");
             }
             //get bytes and addresses, split into chunks not larger than bufferSize
-            foreach (BinaryData.cSegment data in codeData.lSegments[0].chunks(flashData.bufferSize, 1))
+            foreach (BinaryData.cSegment chunk in codeData.lSegments[0].chunks(flashData.bufferSize, 1))
             {
                 //write codeblock to flash
-                UInt32 result = cmd_write(updater, data.address, data.data);
+                UInt32 result = cmd_write(updater, chunk.address, chunk.data);
                 // A short write aborts the whole transfer at once. Flash already written by
                 // earlier chunks is left as it is.
-                if (result != ((UInt32)data.data.Length))
+                if (result != ((UInt32)chunk.data.Length))
                 {
                     throw new AppletError("Incorrect number of written bytes  0x" + result.ToString("X2"));
                 }
@@ -315,11 +314,11 @@ namespace Jalvanor.UpdateTools
                 throw new AppletError("File is inside boot loader area");
             }
             //get bytes and addresses, split into chunks not larger than bufferSize
-            foreach (BinaryData.cSegment data in codeData.lSegments[0].chunks(flashData.bufferSize, 1))
+            foreach (BinaryData.cSegment chunk in codeData.lSegments[0].chunks(flashData.bufferSize, 1))
             {
                 //write codeblock to flash
-                UInt32 result = cmd_write(updater, data.address, data.data);
-                if (result != ((UInt32)data.data.Length))
+                UInt32 result = cmd_write(updater, chunk.address, chunk.data);
+                if (result != ((UInt32)chunk.data.Length))
                 {
                     throw new AppletError("Incorrect number of written bytes  0x" + result.ToString("X2"));
                 }

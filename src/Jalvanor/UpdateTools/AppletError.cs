@@ -1,10 +1,4 @@
 using System;
-using System.IO.Ports;
-using System.IO.MemoryMappedFiles;
-using System.Management;
-using System.Windows.Forms;
-using System.Xml.Serialization;
-using Jalvanor.BinaryTool;
 
 namespace Jalvanor.UpdateTools
 {
