@@ -17,14 +17,14 @@ namespace LNBAntennaUpdater
 		private Jalvanor.UpdateTools.FWupdater fwUpdater;	// FWupdater COM objekt
 		private Jalvanor.UpdateTools.Applet applet;	// Applet COM object
 		public int labelIdx;	// aktuell selektierter Text
-		private struct test // Hilfsstruktur f√ºr die Navigationstexte
+		private struct NavigationText // Hilfsstruktur für die Navigationstexte
 		{
 			public string Headline;
 			public string Info;
 			public string text;
 		};
 
-		private test[] data = new test[4];
+		private NavigationText[] data = new NavigationText[4];
 
 		/// <summary>
 		/// UpdateStates enumeration defines the states of the state of the update process in the GUI
@@ -86,7 +86,6 @@ namespace LNBAntennaUpdater
 			{
 				labelHeadline.Text = data[labelIdx].Headline;
 				labelInfo.Text = data[labelIdx].Info;
-				labelHeadline.Text = data[labelIdx].Headline;
 				textBox2.Clear();
 				if (data[labelIdx].text != String.Empty)
 				{
@@ -116,10 +115,10 @@ namespace LNBAntennaUpdater
 				{
 					if (textBoxFileName.Text == String.Empty)
 					{
-						string[] fileFiles = Directory.GetFiles(Directory.GetCurrentDirectory(), "*.nfw");
-						if (fileFiles.Length == 1)
+						string[] packageFiles = Directory.GetFiles(Directory.GetCurrentDirectory(), "*.nfw");
+						if (packageFiles.Length == 1)
 						{
-							textBoxFileName.Text = fileFiles[0];
+							textBoxFileName.Text = packageFiles[0];
 						}
 						textBoxFileName.SelectionStart = (textBoxFileName.Text.Length + 1);
 					}
@@ -332,7 +331,7 @@ namespace LNBAntennaUpdater
 				progressBarUpdate.Value = 100;
 				AppendText(textBox2, Color.Green, "  Successful!" + Environment.NewLine + Environment.NewLine);
 
-				labelUpdateResult.Text = String.Format("Update was successful!");
+				labelUpdateResult.Text = "Update was successful!";
 				labelUpdateResult.Visible = true;
 				labelUpdateResult.ForeColor = Color.Black;
 			}
@@ -430,7 +429,7 @@ namespace LNBAntennaUpdater
 					// handle file opening
 					textBoxFileName.Text = openFileDialog.FileName;
 					textBoxFileName.SelectionStart = (textBoxFileName.Text.Length + 1);
-					data[2].text = "No Readme file found";
+					data[(int)UpdateStates.ReadMe].text = "No Readme file found";
 					updateLabels();
 				}
 			}
