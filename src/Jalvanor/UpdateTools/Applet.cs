@@ -195,7 +195,7 @@ namespace Jalvanor.UpdateTools
                 throw new AppletError("Invalid response status");
             }
             //get number of read bytes
-            UInt32 val = updater.read_word(mailboxAddrApplet + 0x08);
+            updater.read_word(mailboxAddrApplet + 0x08);
             //read bytes from during buffer
             return updater.read_block(flashData.bufferAddress, len);
         }
