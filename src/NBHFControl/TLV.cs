@@ -351,8 +351,7 @@ namespace NBHFControl
 
 
             // The CRC is appended low byte first, then the stop marker.
-            ex = ex.Concat(new byte[] { (byte)(crc & 0xFF) });
-            ex = ex.Concat(new byte[] { (byte)(crc >> 8) });
+            ex = ex.Concat(new byte[] { (byte)(crc & 0xFF), (byte)(crc >> 8) });
             ex = ex.Concat(FrameDef.frame_Stop);
 
             List<byte> b = new List<byte>(ex.ToArray());

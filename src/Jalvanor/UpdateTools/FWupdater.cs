@@ -180,7 +180,7 @@ namespace Jalvanor.UpdateTools
         /// </summary>
         private string SerializeCommand(Char command, UInt32 a)
         {
-            return (command.ToString() + a.ToString("X8") + "," + '#');
+            return (command.ToString() + a.ToString("X8") + ",#");
         }
 
         /// <summary>
